@@ -252,7 +252,7 @@ namespace Jallalia.Windows
             int parent;
             try {
                 if (!int.TryParse(args[1], out parent) || parent <= 0) { throw new InvalidDataException("이전 앱을 찾을 수 없습니다."); }
-                string source = Process.GetCurrentProcess().MainModule.FileName;
+                string source = Application.ExecutablePath;
                 var release = new JavaScriptSerializer().Deserialize<ReleaseManifest>(File.ReadAllText(Path.Combine(options.InstallDirectory, "update-receipt.json")));
                 string expected = Path.Combine(options.InstallDirectory, "update-" + release.versionCode + ".exe");
                 if (!String.Equals(Path.GetFullPath(source), Path.GetFullPath(expected), StringComparison.OrdinalIgnoreCase)) { throw new InvalidDataException("업데이트 위치가 다릅니다."); }
@@ -325,7 +325,7 @@ namespace Jallalia.Windows
         /// existing install in place and removes the .new file.
         /// </summary>
         public static bool InstallIfNeeded(WindowsUpdateOptions options, string openPath) {
-            string source = Process.GetCurrentProcess().MainModule.FileName;
+            string source = Application.ExecutablePath;
             if (String.Equals(Path.GetFullPath(source), Path.GetFullPath(options.InstalledPath), StringComparison.OrdinalIgnoreCase)) { return false; }
             Directory.CreateDirectory(options.InstallDirectory);
             Version installedVersion;

@@ -142,6 +142,16 @@ namespace Microsoft.Web.WebView2.Core
         private static CoreWebView2WebErrorStatus StatusOf(Exception error) {
             if (error is TaskCanceledException) { return CoreWebView2WebErrorStatus.Timeout; }
             for (Exception inner = error; inner != null; inner = inner.InnerException) {
+                if (inner is System.Security.Authentication.AuthenticationException) { return CoreWebView2WebErrorStatus.CertificateIsInvalid; }
+                if (inner is System.Net.Sockets.SocketException socket) {
+                    switch (socket.SocketErrorCode) {
+                        case System.Net.Sockets.SocketError.HostNotFound:
+                        case System.Net.Sockets.SocketError.NoData: return CoreWebView2WebErrorStatus.HostNameNotResolved;
+                        case System.Net.Sockets.SocketError.TimedOut: return CoreWebView2WebErrorStatus.Timeout;
+                        case System.Net.Sockets.SocketError.ConnectionReset: return CoreWebView2WebErrorStatus.ConnectionAborted;
+                        default: return CoreWebView2WebErrorStatus.CannotConnect;
+                    }
+                }
                 if (inner is WebException web) {
                     switch (web.Status) {
                         case WebExceptionStatus.NameResolutionFailure: return CoreWebView2WebErrorStatus.HostNameNotResolved;

@@ -33,7 +33,7 @@ namespace Microsoft.Web.WebView2.WinForms
         protected override void OnPaint(PaintEventArgs e) {
             base.OnPaint(e);
             if (CoreWebView2 == null) { return; }
-            TextRenderer.DrawText(e.Graphics, CoreWebView2.Source + "\n" + CoreWebView2.State, Font, new Rectangle(20, 60, Width - 40, Height - 80), Color.White, TextFormatFlags.WordBreak);
+            TextRenderer.DrawText(e.Graphics, CoreWebView2.Source + "\n" + CoreWebView2.State, Font, new Rectangle(20, 60, Width - 40, Height - 80), Color.White, TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
         }
     }
 }
