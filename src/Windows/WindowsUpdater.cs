@@ -258,8 +258,9 @@ namespace Jallalia.Windows
                 if (!String.Equals(Path.GetFullPath(source), Path.GetFullPath(expected), StringComparison.OrdinalIgnoreCase)) { throw new InvalidDataException("업데이트 위치가 다릅니다."); }
                 VerifyRelease(options, release, source);
                 // An ArgumentException from GetProcessById means the old process is already gone;
-                // a timeout after 30 seconds propagates to the outer handler.
-                try { using (var previous = Process.GetProcessById(parent)) { if (!previous.WaitForExit(30000)) { throw new TimeoutException("기존 앱이 종료되지 않았습니다."); } } } catch (ArgumentException) { }
+                // a timeout after 30 seconds propagates to the outer handler. HasExited is
+                // polled because Mono cannot wait on a process that it did not start.
+                try { using (var previous = Process.GetProcessById(parent)) { if (!SpinWait.SpinUntil(() => previous.HasExited, 30000)) { throw new TimeoutException("기존 앱이 종료되지 않았습니다."); } } } catch (ArgumentException) { }
                 string next = options.InstalledPath + ".new", backup = options.InstalledPath + ".previous";
                 // The file is copied beside the installed path and verified once more before the
                 // swap.
