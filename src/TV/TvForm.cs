@@ -166,7 +166,7 @@ internal sealed class TvForm : Form
                 // Resetting the combo fires its handler with index 0, which also leaves sleepAt
                 // null.
                 sleepAt = null; sleep.SelectedIndex = 0;
-                if (browser != null && ready) { browser.CoreWebView2.Navigate("about:blank"); }
+                if (browser != null && ready) { loading = false; browser.CoreWebView2.Navigate("about:blank"); }
                 message.Visible = true; message.Text = "취침 예약으로 재생을 종료했습니다. 채널을 선택하면 다시 볼 수 있습니다.";
             } else if (sleepAt.HasValue) { Text = "실시간 TV · 종료까지 " + Math.Ceiling((sleepAt.Value - DateTime.Now).TotalMinutes) + "분"; }
             else Text = "실시간 TV · " + Application.ProductVersion;
@@ -249,6 +249,8 @@ internal sealed class TvForm : Form
                 // sleep timer can blank the view. The log keeps scheme, host and path but no
                 // query.
                 if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out target) || (target.Scheme != Uri.UriSchemeHttps && e.Uri != "about:blank")) { Program.Log("NAV-BLOCK " + e.NavigationId + " " + (target == null ? "invalid" : target.Scheme + ":" + target.Host + target.AbsolutePath)); e.Cancel = true; return; }
+                // The blank page is not a channel load, so it leaves the sleep message in place.
+                if (e.Uri == "about:blank") return;
                 latestNavigationId = e.NavigationId; message.Visible = true; message.Text = "공식 방송 화면을 불러오는 중…"; loading = true; Program.Log("NAV-START " + new Uri(e.Uri).GetLeftPart(UriPartial.Path));
             };
             // Cancellations are ignored, including the http navigations cancelled above; a success
