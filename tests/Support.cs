@@ -30,7 +30,10 @@ namespace Jallalia.Tests
         [OneTimeSetUp]
         public void StartServer() {
             server = Serve("1.0.0", 443);
-            Process.Start("cert-sync", "--quiet --user " + Path.Combine(Stubs, "update-server/server-localhost.crt")).WaitForExit();
+            // Twice: an older localhost certificate shares the store's file name, and the first pass removes it after adding.
+            for (int pass = 0; pass < 2; pass++) {
+                Process.Start("cert-sync", "--quiet --user " + Path.Combine(Stubs, "update-server/server-localhost.crt")).WaitForExit();
+            }
         }
 
         [OneTimeTearDown]
