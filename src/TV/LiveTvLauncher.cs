@@ -115,7 +115,7 @@ namespace Jallalia.TV {
                         // A library is rewritten only when it is missing or differs byte for byte
                         // from the embedded copy, so an unchanged file is left alone on later
                         // starts.
-                        if (!File.Exists(dependency) || !System.Linq.Enumerable.SequenceEqual(File.ReadAllBytes(dependency), bytes))
+                        if (!File.Exists(dependency) || !File.ReadAllBytes(dependency).SequenceEqual(bytes))
                             File.WriteAllBytes(dependency, bytes);
                     }
                     File.WriteAllText(Path.Combine(root, "THIRD-PARTY-NOTICES.txt"), ResourceText("TV.Notices.txt"));
@@ -167,17 +167,17 @@ namespace Jallalia.TV {
             // Shortcut errors such as COM failures derive from SystemException and are swallowed,
             // so the viewer still opens.
             try {
-                Type t = Type.GetTypeFromProgID("WScript.Shell");
-                object shell = Activator.CreateInstance(t);
+                Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+                object shell = Activator.CreateInstance(shellType);
                 string link = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "실시간 TV.lnk");
-                object shortcut = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { link });
+                object shortcut = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { link });
                 Type shortcutType = shortcut.GetType();
                 shortcutType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, shortcut, new object[] { Options.InstalledPath });
                 shortcutType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, shortcut, new object[] { Options.InstallDirectory });
                 shortcutType.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, null);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shortcut);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
-            } catch (System.SystemException) { }
+                Marshal.FinalReleaseComObject(shortcut);
+                Marshal.FinalReleaseComObject(shell);
+            } catch (SystemException) { }
         }
     }
     /// <summary>
