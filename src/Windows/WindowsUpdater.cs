@@ -57,8 +57,8 @@ namespace Jallalia.Windows
         /// </summary>
         private volatile string pendingDownload;
 
-        public WindowsUpdater(WindowsUpdateOptions value, Action<string, int?> report, Action saveAndClose) {
-            options = value;
+        public WindowsUpdater(WindowsUpdateOptions options, Action<string, int?> report, Action saveAndClose) {
+            this.options = options;
             status = report;
             beforeApply = saveAndClose;
             // The context is captured at construction, so create the updater on the UI thread for
