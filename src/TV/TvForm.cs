@@ -116,9 +116,9 @@ internal sealed class TvForm : Form
         // stay unchanged.
         favorite.Click += delegate { if (selected == null) return; if (preferences.favorites.Contains(selected.id)) preferences.favorites.Remove(selected.id); else preferences.favorites.Add(selected.id); Save(); UpdateFavorite(); RenderChannels(); };
         var full = new Button { Text = "전체 화면", Dock = DockStyle.Right, Width = 108 }; full.Click += delegate { ToggleFullscreen(); };
-        // The combo index maps into options, so index 2 sets the deadline 30 minutes from the
+        // The combo index maps into minutes, so index 2 sets the deadline 30 minutes from the
         // moment of choosing; index 0 clears it.
-        sleep.Dock = DockStyle.Right; sleep.Width = 125; sleep.DropDownStyle = ComboBoxStyle.DropDownList; sleep.AccessibleName = "취침 예약"; sleep.Items.AddRange(new object[] { "예약 꺼짐", "15분 후 종료", "30분 후 종료", "60분 후 종료", "90분 후 종료", "120분 후 종료" }); sleep.SelectedIndex = 0; sleep.SelectedIndexChanged += delegate { var options = new[] { 0, 15, 30, 60, 90, 120 }; sleepAt = sleep.SelectedIndex <= 0 ? null : DateTime.Now.AddMinutes(options[sleep.SelectedIndex]); };
+        sleep.Dock = DockStyle.Right; sleep.Width = 125; sleep.DropDownStyle = ComboBoxStyle.DropDownList; sleep.AccessibleName = "취침 예약"; sleep.Items.AddRange(new object[] { "예약 꺼짐", "15분 후 종료", "30분 후 종료", "60분 후 종료", "90분 후 종료", "120분 후 종료" }); sleep.SelectedIndex = 0; sleep.SelectedIndexChanged += delegate { var minutes = new[] { 0, 15, 30, 60, 90, 120 }; sleepAt = sleep.SelectedIndex <= 0 ? null : DateTime.Now.AddMinutes(minutes[sleep.SelectedIndex]); };
         // If the browser is not ready, SelectChannel re-runs InitializeBrowser, so this button
         // also recovers from a missing runtime or a crashed web process.
         retry.Text = "다시 시도"; retry.Dock = DockStyle.Right; retry.Width = 100; retry.Click += async delegate { if (selected != null) await SelectChannel(selected); };
@@ -180,7 +180,7 @@ internal sealed class TvForm : Form
     /// <summary>
     /// The base handler runs first; only an activation with a non-zero WParam reaches the updater.
     /// </summary>
-    protected override void WndProc(ref Message message) { base.WndProc(ref message); if (message.Msg == ActivateAppMessage && message.WParam != IntPtr.Zero && updater != null) updater.Foreground(); }
+    protected override void WndProc(ref Message m) { base.WndProc(ref m); if (m.Msg == ActivateAppMessage && m.WParam != IntPtr.Zero && updater != null) updater.Foreground(); }
     /// <summary>
     /// A null percentage hides the bar; other values are clamped, so 140 shows as 100, and any
     /// percentage makes the footer visible again.
@@ -188,12 +188,11 @@ internal sealed class TvForm : Form
     private void ReportUpdate(string text, int? pct) { updateStatus.Text = text; progress.Visible = pct != null; progress.Value = Math.Max(0, Math.Min(100, pct ?? 0)); if (pct != null) footer.Visible = true; }
     private void DrawChannel(object? sender, DrawItemEventArgs e)
     {
-        // Index is -1 when the list is empty; this local selected only means the item is drawn
-        // highlighted.
-        if (e.Index < 0) return; var channel = (Channel)list.Items[e.Index]; var selected = (e.State & DrawItemState.Selected) != 0;
-        using (var b = new SolidBrush(selected ? Color.FromArgb(229, 243, 235) : Color.White)) e.Graphics.FillRectangle(b, e.Bounds);
+        // Index is -1 when the list is empty.
+        if (e.Index < 0) return; var channel = (Channel)list.Items[e.Index]; var highlighted = (e.State & DrawItemState.Selected) != 0;
+        using (var b = new SolidBrush(highlighted ? Color.FromArgb(229, 243, 235) : Color.White)) e.Graphics.FillRectangle(b, e.Bounds);
         // Non-favourites get five spaces in place of the star prefix so names line up roughly.
-        TextRenderer.DrawText(e.Graphics, (preferences.favorites.Contains(channel.id) ? "★  " : "     ") + channel.name, Font, new Rectangle(e.Bounds.Left + 8, e.Bounds.Top, e.Bounds.Width - 10, e.Bounds.Height), selected ? Color.FromArgb(24, 99, 75) : Color.FromArgb(36, 48, 43), TextFormatFlags.VerticalCenter);
+        TextRenderer.DrawText(e.Graphics, (preferences.favorites.Contains(channel.id) ? "★  " : "     ") + channel.name, Font, new Rectangle(e.Bounds.Left + 8, e.Bounds.Top, e.Bounds.Width - 10, e.Bounds.Height), highlighted ? Color.FromArgb(24, 99, 75) : Color.FromArgb(36, 48, 43), TextFormatFlags.VerticalCenter);
         e.DrawFocusRectangle();
     }
     private void RenderChannels()
@@ -292,9 +291,6 @@ internal sealed class TvForm : Form
         if (new Uri(destination).Host == "onair.kbs.co.kr")
             destination = destination.Replace("/m/index.html", "/index.html");
         browser!.CoreWebView2.Navigate(destination);
-        // Completes at once, so the method returns when navigation is issued, not when the page
-        // loads.
-        await Task.FromResult(0);
     }
     private async Task PresentPlayer()
     {
@@ -331,7 +327,7 @@ internal sealed class TvForm : Form
     /// written beside the target and swapped in with File.Replace, or moved into place on the first
     /// save; only IOException is caught.
     /// </summary>
-    private void Save() { if (!fullScreen) { preferences.width = Width; preferences.height = Height; } try { Directory.CreateDirectory(Program.Options.InstallDirectory); string n = settings + ".new"; File.WriteAllText(n, new JavaScriptSerializer().Serialize(preferences)); if (File.Exists(settings)) File.Replace(n, settings, null); else File.Move(n, settings); } catch (IOException) { } }
+    private void Save() { if (!fullScreen) { preferences.width = Width; preferences.height = Height; } try { Directory.CreateDirectory(Program.Options.InstallDirectory); string next = settings + ".new"; File.WriteAllText(next, new JavaScriptSerializer().Serialize(preferences)); if (File.Exists(settings)) File.Replace(next, settings, null); else File.Move(next, settings); } catch (IOException) { } }
     private void ToggleFullscreen()
     {
         fullScreen = !fullScreen;
